@@ -417,7 +417,7 @@ namespace eSignBoxDesktop
                 retval = false;
             else
             {
-                if (Registry.ClassesRoot.OpenSubKey(@"eimza\shell\open\command").GetValue("").ToString() != myAppPath + " %1")
+                if (Registry.ClassesRoot.OpenSubKey(@"eimza\shell\open\command").GetValue("").ToString() != "\"" + myAppPath + "\" \"%1\"")
                 {
                     retval = false;
                 }
