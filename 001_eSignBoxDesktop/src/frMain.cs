@@ -228,7 +228,7 @@ namespace eSignBoxDesktop
                     log.Error("DownloadFile Error: path outside of " + workingPath + ": " + newFile);
                     return;
                 }
-                if (foldername != "" && !Directory.Exists(workingPath + "\\" + foldername))
+                if (!Directory.Exists(workingPath + "\\" + foldername))
                 {
                     Directory.CreateDirectory(workingPath + "\\" + foldername);
                 }
@@ -252,11 +252,12 @@ namespace eSignBoxDesktop
                     log.Info("File updating: " + newFile);
                     WebClient client = new WebClient();
                     client.Headers.Add("User-Agent", "Mozilla/4.0 (compatible; MSIE 8.0)");
-                    client.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
+                    // Completed after this download and the rest, as the async download with a busy wait did
+                    // where that does not deadlock (under Mono it does).
+                    BeginInvoke(new AsyncCompletedEventHandler(client_DownloadFileCompleted), client, null);
                     Console.WriteLine(url);
                     Console.WriteLine(newFile);
-                    client.DownloadFileAsync(new Uri(url), newFile);
-                    while (client.IsBusy) ;
+                    client.DownloadFile(new Uri(url), newFile);
                 }
             }
             catch (Exception ex)
@@ -370,10 +371,10 @@ namespace eSignBoxDesktop
 
         private static bool isInsideFolder(string basePath, string path)
         {
-            string root = Path.GetFullPath(basePath).TrimEnd('\\', '/');
-            string full = Path.GetFullPath(path).TrimEnd('\\', '/');
+            string root = Path.GetFullPath(basePath.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd('\\', '/');
+            string full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd('\\', '/');
             return string.Equals(full, root, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+                || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string sha2562HexOut(string filePath)
@@ -780,7 +781,7 @@ namespace eSignBoxDesktop
 
         public void runUpdatePrex()
         {
-            Process.Start(ChooseConfigPath() + "\\" + runME);
+            Process.Start(Path.Combine(ChooseConfigPath(), runME));
         }
 
         private bool isAppRunning()
