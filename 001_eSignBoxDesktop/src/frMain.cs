@@ -301,9 +301,9 @@ namespace eSignBoxDesktop
                 log.Info("Güncelleme İşlemi Başlıyor");
                 laStatus.Text = "Güncelleme İşlemi Başlıyor";
                 progressTotal.Maximum = dic.Count;
-                progressTotal.Minimum = 1;
+                progressTotal.Minimum = 0;
                 progressTotal.Step = 1;
-                progressTotal.Value = 1;
+                progressTotal.Value = 0;
                 foreach (KeyValuePair<string, string> item in dic)
                 {
                     laStatus.Text = "Güncelleme İşlemi Başladı";
