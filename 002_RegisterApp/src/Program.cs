@@ -26,12 +26,13 @@ namespace RegisterApp
                 // An empty "URL Protocol" value is what marks this key as a link scheme.
                 key.SetValue("URL Protocol", string.Empty);
 
-                key = key.CreateSubKey(@"shell\open\command");
-                key.SetValue(string.Empty, BuildOpenCommand(myAppPath));
-                key.Close();
+                RegistryKey commandKey = key.CreateSubKey(@"shell\open\command");
+                commandKey.SetValue(string.Empty, BuildOpenCommand(myAppPath));
+                commandKey.Close();
             }
             else
             {
+                key.Close();
                 key = Registry.ClassesRoot.OpenSubKey(@"eimza\shell\open\command", true);
                 if (key == null)
                     key = Registry.ClassesRoot.CreateSubKey(@"eimza\shell\open\command");
