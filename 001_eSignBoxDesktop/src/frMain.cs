@@ -147,23 +147,23 @@ namespace eSignBoxDesktop
             if (jc.isJ64BitMi())
             {
                 log.Info("System 64bit Driver use");
-                var basePath1 = ChooseConfigPath() + @"\lib64\";
-                Console.WriteLine(" 64-> " + basePath1);
-                foreach (var file in Directory.GetFiles(basePath1, "*.*", SearchOption.AllDirectories))
+                var lib64Path = ChooseConfigPath() + @"\lib64\";
+                Console.WriteLine(" 64-> " + lib64Path);
+                foreach (var file in Directory.GetFiles(lib64Path, "*.*", SearchOption.AllDirectories))
                 {
                     Console.WriteLine(file + " 64-> " + ChooseConfigPath() + @"\");
-                    File.Copy(file, file.Replace(basePath1, ChooseConfigPath() + @"\"), true);
+                    File.Copy(file, file.Replace(lib64Path, ChooseConfigPath() + @"\"), true);
                 }
             }
             else
             {
                 log.Info("System 32bit Driver use");
-                var basePath2 = ChooseConfigPath() + @"\lib32\";
-                Console.WriteLine(" 32-> " + basePath2);
-                foreach (var file in Directory.GetFiles(basePath2, "*.*", SearchOption.AllDirectories))
+                var lib32Path = ChooseConfigPath() + @"\lib32\";
+                Console.WriteLine(" 32-> " + lib32Path);
+                foreach (var file in Directory.GetFiles(lib32Path, "*.*", SearchOption.AllDirectories))
                 {
-                    Console.WriteLine(file + " 32-> " + file.Replace(basePath2, ChooseConfigPath() + @"\"));
-                    File.Copy(file, file.Replace(basePath2, ChooseConfigPath() + @"\"), true);
+                    Console.WriteLine(file + " 32-> " + file.Replace(lib32Path, ChooseConfigPath() + @"\"));
+                    File.Copy(file, file.Replace(lib32Path, ChooseConfigPath() + @"\"), true);
                 }
             }
         }
@@ -665,7 +665,7 @@ namespace eSignBoxDesktop
             }
         }
 
-        public bool SaveConfig(Config fgh)
+        public bool SaveConfig(Config config)
         {
             bool rVal = true;
             try
@@ -678,30 +678,30 @@ namespace eSignBoxDesktop
                 XmlElement appNode = xmlDoc.CreateElement("appSettings");
                 XmlNode appSettings = configNode.AppendChild(appNode);
 
-                XmlElement virElemntnode = xmlDoc.CreateElement("add");
-                virElemntnode.SetAttribute("key", "app_java");
-                virElemntnode.SetAttribute("value", fgh.appJavaVersion.ToString());
-                appSettings.AppendChild(virElemntnode);
+                XmlElement addNode = xmlDoc.CreateElement("add");
+                addNode.SetAttribute("key", "app_java");
+                addNode.SetAttribute("value", config.appJavaVersion.ToString());
+                appSettings.AppendChild(addNode);
 
-                virElemntnode = xmlDoc.CreateElement("add");
-                virElemntnode.SetAttribute("key", "app_desktop");
-                virElemntnode.SetAttribute("value", fgh.appDesktopVersion.ToString());
-                appSettings.AppendChild(virElemntnode);
+                addNode = xmlDoc.CreateElement("add");
+                addNode.SetAttribute("key", "app_desktop");
+                addNode.SetAttribute("value", config.appDesktopVersion.ToString());
+                appSettings.AppendChild(addNode);
 
-                virElemntnode = xmlDoc.CreateElement("add");
-                virElemntnode.SetAttribute("key", "service_port");
-                virElemntnode.SetAttribute("value", fgh.servicePort.ToString());
-                appSettings.AppendChild(virElemntnode);
+                addNode = xmlDoc.CreateElement("add");
+                addNode.SetAttribute("key", "service_port");
+                addNode.SetAttribute("value", config.servicePort.ToString());
+                appSettings.AppendChild(addNode);
 
-                virElemntnode = xmlDoc.CreateElement("add");
-                virElemntnode.SetAttribute("key", "service_auto_start");
-                virElemntnode.SetAttribute("value", fgh.serviceAutoStart ? "true" : "false");
-                appSettings.AppendChild(virElemntnode);
+                addNode = xmlDoc.CreateElement("add");
+                addNode.SetAttribute("key", "service_auto_start");
+                addNode.SetAttribute("value", config.serviceAutoStart ? "true" : "false");
+                appSettings.AppendChild(addNode);
 
-                virElemntnode = xmlDoc.CreateElement("add");
-                virElemntnode.SetAttribute("key", "auto_update");
-                virElemntnode.SetAttribute("value", fgh.autoUpdate ? "true" : "false");
-                appSettings.AppendChild(virElemntnode);
+                addNode = xmlDoc.CreateElement("add");
+                addNode.SetAttribute("key", "auto_update");
+                addNode.SetAttribute("value", config.autoUpdate ? "true" : "false");
+                appSettings.AppendChild(addNode);
 
 
 
@@ -788,10 +788,10 @@ namespace eSignBoxDesktop
         {
             bool rVal = false;
 
-            String q_ch = "SELECT * FROM Win32_Process  WHERE Name = 'java.exe' AND CommandLine LIKE '%eImzaDesktop.jar%'";
+            String query = "SELECT * FROM Win32_Process  WHERE Name = 'java.exe' AND CommandLine LIKE '%eImzaDesktop.jar%'";
             String returnStr = "";
             
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(q_ch);
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
             foreach (ManagementObject queryObj in searcher.Get())
             {
                 returnStr = queryObj["CommandLine"].ToString();
@@ -806,17 +806,17 @@ namespace eSignBoxDesktop
 
         private void killAppRunning()
         {
-            ManagementObjectSearcher searcher1 = new ManagementObjectSearcher("SELECT * FROM Win32_Process  WHERE Name = 'java.exe' AND CommandLine LIKE '%eImzaDesktop.jar%'");
-            ManagementObjectCollection results = searcher1.Get();
-            int loVChilID = 0;
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Process  WHERE Name = 'java.exe' AND CommandLine LIKE '%eImzaDesktop.jar%'");
+            ManagementObjectCollection results = searcher.Get();
+            int processId = 0;
             foreach (ManagementObject result in results)
             {
-                loVChilID = Convert.ToInt32(result["ProcessID"]);
+                processId = Convert.ToInt32(result["ProcessID"]);
             }
             try
             {
-                Process processID = Process.GetProcessById(loVChilID);
-                processID.Kill();
+                Process process = Process.GetProcessById(processId);
+                process.Kill();
             }
             catch (ArgumentException e)
             {
