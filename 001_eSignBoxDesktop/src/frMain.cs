@@ -28,7 +28,7 @@ namespace eSignBoxDesktop
         private string workingPath = @"\Java";
         private string updatePath = @"\";
         private JavaControl jc = new JavaControl();
-        private string runME = "eSignBoxUpdate.exe";
+        private string updateApp = "eSignBoxUpdate.exe";
         private bool updateComplete = false;
         private Config currentConfig;
         private bool debugMode = false;
@@ -377,7 +377,7 @@ namespace eSignBoxDesktop
                 || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string sha2562HexOut(string filePath)
+        private static string sha256ToHex(string filePath)
         {
             var sha256 = SHA256.Create();
             byte[] hash;
@@ -449,7 +449,7 @@ namespace eSignBoxDesktop
         //Configler
         public void LoadConfig()
         {
-            currentConfig = intConfig();
+            currentConfig = initConfig();
             currentConfig.autoUpdate = true;
             try
             {
@@ -717,7 +717,7 @@ namespace eSignBoxDesktop
             return rVal;
         }
 
-        public Config intConfig()
+        public Config initConfig()
         {
             Config newConfig = new Config();
             newConfig.serviceAutoStart = true;
@@ -759,7 +759,7 @@ namespace eSignBoxDesktop
 
         private void runUpdate()
         {
-            runUpdatePrex();
+            runUpdateApp();
             log.Info("Update app starting ");
             if (Application.MessageLoop)
             {
@@ -779,9 +779,9 @@ namespace eSignBoxDesktop
 
         }
 
-        public void runUpdatePrex()
+        public void runUpdateApp()
         {
-            Process.Start(Path.Combine(ChooseConfigPath(), runME));
+            Process.Start(Path.Combine(ChooseConfigPath(), updateApp));
         }
 
         private bool isAppRunning()
