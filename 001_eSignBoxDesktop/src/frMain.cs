@@ -263,7 +263,6 @@ namespace eSignBoxDesktop
             catch (Exception ex)
             {
                 log.Error("DownloadFile Error: " + ex);
-                ex.ToString();
             }
 
         }
@@ -661,7 +660,6 @@ namespace eSignBoxDesktop
             catch (Exception ex)
             {
                 log.Error("DownloadFileUpdate Error: " + ex);
-                ex.ToString();
             }
         }
 
@@ -730,7 +728,7 @@ namespace eSignBoxDesktop
 
         public string ChooseConfigPath()
         {
-            return Path.GetDirectoryName(Application.ExecutablePath).ToString();
+            return Path.GetDirectoryName(Application.ExecutablePath);
         }
 
         public int xmlStr2Int(string val, int def)
