@@ -284,13 +284,13 @@ namespace eSignBoxDesktop
         private void downloadList()
         {
             progressTotal.Visible = true;
-            string receivedXML = urlprefix + downloadURL;
+            string listUrl = urlprefix + downloadURL;
             Dictionary<string, string> dic = new Dictionary<string, string>();
             try
             {
                 System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
                 xmlDoc.XmlResolver = null;
-                xmlDoc.Load(receivedXML);
+                xmlDoc.Load(listUrl);
                 System.Xml.XmlNode node = xmlDoc.SelectSingleNode("/Files");
                 System.Xml.XmlNodeList childrenNode = node.SelectNodes("file");
                 foreach (System.Xml.XmlNode children in childrenNode)
@@ -579,13 +579,13 @@ namespace eSignBoxDesktop
         private void updateList()
         {
             progressTotal.Visible = true;
-            string receivedXML = urlprefix + downloadNewVersion;
+            string listUrl = urlprefix + downloadNewVersion;
             Dictionary<string, string> dic = new Dictionary<string, string>();
             try
             {
                 System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
                 xmlDoc.XmlResolver = null;
-                xmlDoc.Load(receivedXML);
+                xmlDoc.Load(listUrl);
                 System.Xml.XmlNode node = xmlDoc.SelectSingleNode("/Files");
                 System.Xml.XmlNodeList childrenNode = node.SelectNodes("file");
                 String host = "";
