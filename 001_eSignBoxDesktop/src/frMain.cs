@@ -252,8 +252,8 @@ namespace eSignBoxDesktop
                     log.Info("File updating: " + newFile);
                     WebClient client = new WebClient();
                     client.Headers.Add("User-Agent", "Mozilla/4.0 (compatible; MSIE 8.0)");
-                    // Counted once this and the other downloads are done, as with the async download and busy
-                    // wait before, which deadlocks under Mono.
+                    // Counted once this and the other downloads are done; an async download with a busy wait
+                    // deadlocks under Mono.
                     BeginInvoke(new AsyncCompletedEventHandler(client_DownloadFileCompleted), client, null);
                     Console.WriteLine(url);
                     Console.WriteLine(newFile);
